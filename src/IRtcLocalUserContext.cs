@@ -5,6 +5,33 @@ using Velletra.Base.Settings;
 
 namespace Velletra.RtcCommon
 {
+    public interface IRtcLocalUserContext
+    {
+        IReadonlySetting<float> CurrentTransmittingVolume { get; }
+        IVideoProvider VideoProvider { get; }
+        IReadonlySetting<string> CurrentLiveVideoSource { get; }
+        LocalUserReportInfo LastReport { get; }
+        string LocalConnectionId { get; }
+        string LocalUserId { get; }
+        IReadonlySetting<bool> Enabled { get; }
+        ISetting<float> CurrentGain { get; }
+        ISetting<bool> Muted { get; set; }
+
+        void Reestablish();
+
+        void Establish();
+
+        void ReceiveRtcAuthorization(string deviceId, string clientId, RtcAccessInfo rtcAccessInfo);
+
+        /// <summary>
+        /// Enables or disables the audio of the local user for others to hear.
+        /// </summary>
+        void ChangeAudioSourceEnabled(bool enabled, Action<bool> onSuccess, Action<string> onFail);
+
+        void NotifyVideoImageProcessed(int frame);
+
+        void Shutdown();
+    }
 
     /// <summary>
     /// A pending toggle is kept by JobId until the matching response arrives.

@@ -6,7 +6,6 @@ using Velletra.Base.Core;
 using Velletra.Base.Graphics;
 using Velletra.Base.Settings;
 using Velletra.Base.Scheduler;
-using Velletra.Base.ThreadLinkages;
 using Velletra.Base.Math;
 
 namespace Velletra.RtcCommon

@@ -1,0 +1,8 @@
+namespace Velletra.RtcCommon
+{
+    public enum RtcConnectionMethod
+    {
+        Unknown,
+        Direct,
+    }
+}

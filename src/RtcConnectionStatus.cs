@@ -1,0 +1,10 @@
+namespace Velletra.RtcCommon
+{
+    public enum RtcConnectionStatus
+    {
+        New,
+        Connected,
+        Failed,
+        Closed,
+    }
+}
