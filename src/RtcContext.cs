@@ -647,6 +647,7 @@ namespace Velletra.RtcCommon
 		
 		private void ExecingInputChange(RtcInputChangeRequest req)
 		{
+			execingInputChange = true;
 			// The job is registered before the system call, so a synchronous response can still
 			// find it.
 			Int32 requestId = requestNumber++;
@@ -690,6 +691,7 @@ namespace Velletra.RtcCommon
 
 		private void ExecingOutputChange(RtcOutputChangeRequest req)
 		{
+			execingOutputChange = true;
 			Int32 requestId = requestNumber++;
 			requestedJobResults[requestId] = new JobRequest(req.Success, req.Failure);
 			this.rtcSystem.ChangeAudioOutput(req.OutputSink, requestId);
