@@ -45,6 +45,10 @@ namespace RtcEngine
 
         public event EventHandler ReinitializedEvent;
 
+        /// <summary>
+        /// The callback kept at Initialize; null after Shutdown.
+        /// </summary>
+        public IRtcSystemCallback Callback => callback;
         public bool IsInitialized => callback != null;
         public int InitializeCount { get; private set; }
         public RtcModeEnum SendMode { get; private set; }
