@@ -72,6 +72,16 @@ namespace Velletra.RtcCommon.Tests
             Assert.Empty(outputs);
             Assert.NotNull(videos);
             Assert.Empty(videos);
+
+            // While the engine does not answer, fetches wait; its next answer serves them all.
+            var callback = engine.Callback;
+            engine.Shutdown();
+            var answers = 0;
+            rtc.FetchAudioInputOptions(list => answers += list.Length);
+            rtc.FetchAudioInputOptions(list => answers += list.Length);
+            Assert.Equal(0, answers);
+            callback.ResponseAvailableAudioInputs(new[] { new RtcInputSource { Id = "mic-2" } });
+            Assert.Equal(2, answers);
         }
 
         [Fact]
