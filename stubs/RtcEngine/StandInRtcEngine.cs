@@ -76,11 +76,10 @@ namespace RtcEngine
         public RtcModeEnum SendPermitted { get; private set; }
         public RtcModeEnum RecvPermitted { get; private set; }
 
-        public readonly Dictionary<string, Participant> Participants = new Dictionary<string, Participant>();
+        private readonly Dictionary<string, Participant> participants = new Dictionary<string, Participant>();
         public readonly Dictionary<string, float> OutputGains = new Dictionary<string, float>();
         public readonly List<(string connectionId, int quality)> ReceiveQualityChanges = new List<(string, int)>();
         public readonly List<(string connectionId, int frame)> ProcessedFrames = new List<(string, int)>();
-        public IImage2D LocalImage { get; private set; }
 
         public int NextUniqueRequestId()
         {
@@ -214,7 +213,7 @@ namespace RtcEngine
                 CurrentOutput = currentAudioOutput,
                 CurrentVideoInput = currentVideoInput,
             });
-            foreach (var p in Participants)
+            foreach (var p in participants)
             {
                 callback?.ReportRemoteStatus(new RemoteUserReportInfo
                 {
@@ -248,7 +247,6 @@ namespace RtcEngine
 
         public void ProvideImageToImageVideoSource(IImage2D image)
         {
-            LocalImage = image;
             callback?.ReportVideoStreamImage(LocalConnectionId, nextLocalFrame++, image);
         }
 
@@ -257,20 +255,20 @@ namespace RtcEngine
         public Participant RemoteUserEnters(string connectionId, RtcModeEnum mode, float level)
         {
             var participant = new Participant { Level = level };
-            Participants[connectionId] = participant;
+            participants[connectionId] = participant;
             callback?.ReportRemoteUserEntry(connectionId, mode);
             return participant;
         }
 
         public void RemoteUserLeaves(string connectionId)
         {
-            Participants.Remove(connectionId);
+            participants.Remove(connectionId);
             callback?.ReportRemoteUserExit(connectionId);
         }
 
         public void RemoteUserSendsFrame(string connectionId, IImage2D image)
         {
-            callback?.ReportVideoStreamImage(connectionId, Participants[connectionId].NextFrame++, image);
+            callback?.ReportVideoStreamImage(connectionId, participants[connectionId].NextFrame++, image);
         }
 
         public void ServerRequestsAuthorization()
