@@ -25,10 +25,11 @@ rtc.FetchAudioOutputOptions(list => Console.WriteLine("Audio outputs: " + string
 rtc.FetchVideoInputOptions(list => Console.WriteLine("Video inputs:  " + string.Join(", ", list.Select(d => d.Name))));
 scheduler.Update(0.05);
 
-rtc.ChangeAudioInputDevice(mic2, d => Console.WriteLine("Changed microphone to: " + d.Name), e => Console.WriteLine("Change failed: " + e));
+Action<RtcInputSource> changed = d => Console.WriteLine("Changed microphone to: " + d.Name);
+Action<string> failed = e => Console.WriteLine("Change failed: " + e);
+rtc.ChangeAudioInputDevice(mic2, changed, failed);
 scheduler.Update(0.05);
-var missing = new RtcInputSource { Id = "mic-9", Name = "Studio Microphone" };
-rtc.ChangeAudioInputDevice(missing, d => Console.WriteLine("Changed microphone to: " + d.Name), e => Console.WriteLine("Change failed: " + e));
+rtc.ChangeAudioInputDevice(new RtcInputSource { Id = "mic-9", Name = "Studio Microphone" }, changed, failed);
 scheduler.Update(0.1);
 Console.WriteLine($"Current microphone: {rtc.CurrentAudioInputSource.Value?.Name}, input volume: {rtc.CurrentInputVolume.Value:0.00}");
 
