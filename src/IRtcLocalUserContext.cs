@@ -191,10 +191,12 @@ namespace Velletra.RtcCommon
 
             localUserEntered = true;
             // The permissions current at entry are passed here. Later changes arrive through the
-            // hooks.
+            // hooks, which replace those of an earlier entry (after a restart or reinitialization).
             rtcSystem.LocalUserEnter(LocalConnectionId, LocalUserId, clientId, rtcAccessInfo, allowedSend.Value, allowedRecv.Value);
             
+            allowedSendHook?.Dispose();
             allowedSendHook = allowedSend.Hook(HandleChanged_AllowedSend);
+            allowedRecvHook?.Dispose();
             allowedRecvHook = allowedRecv.Hook(HandleChanged_AllowedRecv);
         }
         

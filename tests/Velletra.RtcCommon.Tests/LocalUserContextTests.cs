@@ -98,6 +98,12 @@ namespace Velletra.RtcCommon.Tests
             rig.Engine.ProxyReinitializes();
             Assert.Equal(3, rig.Authorizations);
             Assert.Equal(3, rig.Engine.EnterCount);
+
+            // The permission hooks of the earlier entries are gone once the context is destroyed.
+            rig.Rtc.DestroyLocalUserContext();
+            rig.AllowedSend.Value = RtcModeEnum.Audio;
+            rig.Step(0.3);
+            Assert.Equal(0, rig.Engine.ModeUpdateCount);
         }
     }
 }
