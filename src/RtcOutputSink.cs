@@ -60,7 +60,8 @@ namespace Velletra.RtcCommon
 
         public override int GetHashCode()
         {
-            return ((Id.GetHashCode() * 17) + Name.GetHashCode());
+            // A null Id or Name contributes 0, as in RtcInputSource.
+            return (((Id?.GetHashCode() ?? 0) * 17) + (Name?.GetHashCode() ?? 0));
         }
 
         public void Write(IBinaryWriter writer)

@@ -41,6 +41,7 @@ namespace Velletra.RtcCommon.Tests
             Assert.Equal(sink.GetHashCode(), sink.CloneMe().GetHashCode());
             Assert.NotEqual(sink, new RtcOutputSink { Id = "spk-2", Name = "Speakers" });
             Assert.False(sink.Equals(input));
+            Assert.Equal(0, new RtcOutputSink().GetHashCode());
         }
     }
 }
