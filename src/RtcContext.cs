@@ -638,9 +638,13 @@ namespace Velletra.RtcCommon
 			else
 			{
 				// Only one request can wait. A newer request fails the older waiting one and takes
-				// its place.
-				if (queuedInputChangeReq != null)
-					queuedInputChangeReq.Failure($"Another Input Src change request for {inputSource.Name} arrived before the request for {queuedInputChangeReq.InputSrc.Name} had time to begin.");
+				// its place. The older one leaves the queue before its failure runs, and the busy
+				// flag that this failure clears is set again, as the running change goes on.
+				var superseded = queuedInputChangeReq;
+				queuedInputChangeReq = null;
+				if (superseded != null)
+					superseded.Failure($"Another Input Src change request for {inputSource.Name} arrived before the request for {superseded.InputSrc.Name} had time to begin.");
+				execingInputChange = true;
 				queuedInputChangeReq = request;
 			}
 		}
@@ -683,8 +687,11 @@ namespace Velletra.RtcCommon
 			}
 			else
 			{
-				if (queuedOutChangeReq != null)
-					queuedOutChangeReq.Failure($"Another Output Src change request for {outputSink.Name} arrived before the request for {queuedOutChangeReq.OutputSink.Name} had time to begin.");
+				var superseded = queuedOutChangeReq;
+				queuedOutChangeReq = null;
+				if (superseded != null)
+					superseded.Failure($"Another Output Src change request for {outputSink.Name} arrived before the request for {superseded.OutputSink.Name} had time to begin.");
+				execingOutputChange = true;
 				queuedOutChangeReq = request;
 			}
 		}
@@ -728,8 +735,11 @@ namespace Velletra.RtcCommon
 			}
 			else
 			{
-				if (queuedVideoChangeRequest != null)
-					queuedVideoChangeRequest.Failure($"Another Video Src change request for {inputSource.Name} arrived before the request for {queuedVideoChangeRequest.InputSrc.Name} had time to begin.");
+				var superseded = queuedVideoChangeRequest;
+				queuedVideoChangeRequest = null;
+				if (superseded != null)
+					superseded.Failure($"Another Video Src change request for {inputSource.Name} arrived before the request for {superseded.InputSrc.Name} had time to begin.");
+				execingVideoChange = true;
 				queuedVideoChangeRequest = request;
 			}
 		}

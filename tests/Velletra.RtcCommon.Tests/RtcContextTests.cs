@@ -109,19 +109,21 @@ namespace Velletra.RtcCommon.Tests
 
             rig.Rtc.ChangeAudioInputDevice(rig.Mic2, d => results.Add("first " + d.Id), e => results.Add("first failed"));
             rig.Rtc.ChangeAudioInputDevice(mic3, d => results.Add("second " + d.Id), e => results.Add(e));
-            rig.Rtc.ChangeAudioInputDevice(rig.Mic1, d => results.Add("third " + d.Id), e => results.Add("third failed"));
+            rig.Rtc.ChangeAudioInputDevice(rig.Mic1, d => results.Add("third " + d.Id), e => results.Add(e));
             Assert.Equal(new[] { "Another Input Src change request for Microphone arrived before the request for Mic 3 had time to begin." }, results);
+            rig.Rtc.ChangeAudioInputDevice(rig.Mic2, d => results.Add("fourth " + d.Id), e => results.Add("fourth failed"));
+            Assert.Equal("Another Input Src change request for Headset arrived before the request for Microphone had time to begin.", results[1]);
             Assert.Equal(rig.Mic2, rig.Engine.CurrentAudioInput);
 
             rig.Step(0.01);
-            Assert.Equal(new[] { "first mic-2", "third mic-1" }, results.Skip(1));
-            Assert.Equal(rig.Mic1, rig.Engine.CurrentAudioInput);
+            Assert.Equal(new[] { "first mic-2", "fourth mic-2" }, results.Skip(2));
+            Assert.Equal(rig.Mic2, rig.Engine.CurrentAudioInput);
 
             rig.Rtc.ChangeAudioOutputDevice(rig.Headphones, d => results.Add("out " + d.Id), e => results.Add("out failed"));
             rig.Rtc.ChangeAudioOutputDevice(rig.Speakers, d => results.Add("out " + d.Id), e => results.Add("out failed"));
             Assert.Equal(rig.Headphones, rig.Engine.CurrentAudioOutput);
             rig.Step(0.01);
-            Assert.Equal(new[] { "out spk-2", "out spk-1" }, results.Skip(3));
+            Assert.Equal(new[] { "out spk-2", "out spk-1" }, results.Skip(4));
         }
 
         [Fact]
