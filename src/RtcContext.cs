@@ -615,8 +615,7 @@ namespace Velletra.RtcCommon
 				return;
 			}
 
-			// On success the queued request, if any, is started. On failure only the flag is
-			// cleared, so a queued request waits until a later change succeeds.
+			// On success or failure the queued request, if any, is started.
 			RtcInputChangeRequest request = new RtcInputChangeRequest(inputSource, (RtcInputSource ris) =>
 			{
 				execingInputChange = false;
@@ -629,6 +628,11 @@ namespace Velletra.RtcCommon
 			}, (String err) =>
 			{
 				execingInputChange = false; failure(err);
+				if (queuedInputChangeReq != null)
+				{
+					ExecingInputChange(queuedInputChangeReq);
+					queuedInputChangeReq = null;
+				}
 			});
 
 			if (execingInputChange == false)
@@ -679,6 +683,11 @@ namespace Velletra.RtcCommon
 			}, (String err) =>
 			{
 				execingOutputChange = false; failure(err);
+				if (queuedOutChangeReq != null)
+				{
+					ExecingOutputChange(queuedOutChangeReq);
+					queuedOutChangeReq = null;
+				}
 			});
 
 			if (!execingOutputChange)
@@ -727,6 +736,12 @@ namespace Velletra.RtcCommon
 			},(String err) => 
 			{
 				execingVideoChange = false; failure(err);
+				if (queuedVideoChangeRequest != null)
+				{
+					var r = queuedVideoChangeRequest;
+					queuedVideoChangeRequest = null;
+					ExecVideoChange(r);
+				}
 			});
 
 			if (!execingVideoChange)
