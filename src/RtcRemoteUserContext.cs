@@ -104,6 +104,8 @@ namespace Velletra.RtcCommon
                 // State is applied inside a scheduled task rather than in the event handler.
                 scheduler.InsertTask(0d, () =>
                 {
+                    // Shutdown may run before this task does; the context then stays Closed.
+                    if (rtcSystem == null) return;
                     LastReport = remoteStatus;
 
 
