@@ -122,10 +122,10 @@ namespace Velletra.RtcCommon
             rtcCallback.ResponseAudioSourceEnabledEvent += Recv_ResponseAudioSourceEnabledEvent;
             rtcCallback.RequestAuthorizationEvent += Recv_RequestAuthorizationEvent;
 
-            // Mute and gain changes go straight to the RTC system. Establish and reinitialization
-            // send the current values again.
-            Muted.ChangedEvent += (n, o) => rtcSystem.SetSelfMuting(n);
-            CurrentGain.ChangedEvent += (n, o) => rtcSystem.SetInputGain(n);
+            // Mute and gain changes go straight to the RTC system, until Shutdown. Establish and
+            // reinitialization send the current values again.
+            Muted.ChangedEvent += (n, o) => this.rtcSystem?.SetSelfMuting(n);
+            CurrentGain.ChangedEvent += (n, o) => this.rtcSystem?.SetInputGain(n);
             
             // Only proxied systems raise reinitialization, and that requests authorization again.
             if (rtcSystem is IRtcSystemViaProxy proxySystem)
