@@ -157,8 +157,8 @@ namespace Velletra.RtcCommon
         void Recv_RequestAuthorizationEvent()
         {
             // After 0.5 s, any current session is exited and its hooks disposed, then
-            // authorization is requested again. ReceiveRtcAuthorization overwrites the hook
-            // fields, so they are disposed here first.
+            // authorization is requested again. The hooks go with the exit, as an answer with a
+            // blank endpoint enters no new session.
             scheduler.InsertTask(0.5, () =>
             {
                 // Shutdown may run before this delayed task does.
