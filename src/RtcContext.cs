@@ -622,7 +622,7 @@ namespace Velletra.RtcCommon
 				success(ris);
 				if (queuedInputChangeReq != null)
 				{
-					ExecingInputChange(queuedInputChangeReq);
+					ExecInputChange(queuedInputChangeReq);
 					queuedInputChangeReq = null;
 				}
 			}, (String err) =>
@@ -630,14 +630,14 @@ namespace Velletra.RtcCommon
 				execingInputChange = false; failure(err);
 				if (queuedInputChangeReq != null)
 				{
-					ExecingInputChange(queuedInputChangeReq);
+					ExecInputChange(queuedInputChangeReq);
 					queuedInputChangeReq = null;
 				}
 			});
 
 			if (execingInputChange == false)
 			{
-				ExecingInputChange(request);
+				ExecInputChange(request);
 			}
 			else
 			{
@@ -653,7 +653,7 @@ namespace Velletra.RtcCommon
 			}
 		}
 		
-		private void ExecingInputChange(RtcInputChangeRequest req)
+		private void ExecInputChange(RtcInputChangeRequest req)
 		{
 			execingInputChange = true;
 			// The job is registered before the system call, so a synchronous response can still
@@ -677,7 +677,7 @@ namespace Velletra.RtcCommon
 				success(ris);
 				if (queuedOutChangeReq != null)
 				{
-					ExecingOutputChange(queuedOutChangeReq);
+					ExecOutputChange(queuedOutChangeReq);
 					queuedOutChangeReq = null;
 				}
 			}, (String err) =>
@@ -685,14 +685,14 @@ namespace Velletra.RtcCommon
 				execingOutputChange = false; failure(err);
 				if (queuedOutChangeReq != null)
 				{
-					ExecingOutputChange(queuedOutChangeReq);
+					ExecOutputChange(queuedOutChangeReq);
 					queuedOutChangeReq = null;
 				}
 			});
 
 			if (!execingOutputChange)
 			{
-				ExecingOutputChange(request);
+				ExecOutputChange(request);
 			}
 			else
 			{
@@ -705,7 +705,7 @@ namespace Velletra.RtcCommon
 			}
 		}
 
-		private void ExecingOutputChange(RtcOutputChangeRequest req)
+		private void ExecOutputChange(RtcOutputChangeRequest req)
 		{
 			execingOutputChange = true;
 			Int32 requestId = requestNumber++;
