@@ -616,23 +616,24 @@ namespace Velletra.RtcCommon
 			}
 
 			// On success or failure the queued request, if any, is started.
+			void StartQueued()
+			{
+				if (queuedInputChangeReq != null)
+				{
+					ExecInputChange(queuedInputChangeReq);
+					queuedInputChangeReq = null;
+				}
+			}
+
 			RtcInputChangeRequest request = new RtcInputChangeRequest(inputSource, (RtcInputSource ris) =>
 			{
 				execingInputChange = false;
 				success(ris);
-				if (queuedInputChangeReq != null)
-				{
-					ExecInputChange(queuedInputChangeReq);
-					queuedInputChangeReq = null;
-				}
+				StartQueued();
 			}, (String err) =>
 			{
 				execingInputChange = false; failure(err);
-				if (queuedInputChangeReq != null)
-				{
-					ExecInputChange(queuedInputChangeReq);
-					queuedInputChangeReq = null;
-				}
+				StartQueued();
 			});
 
 			if (execingInputChange == false)
@@ -671,23 +672,24 @@ namespace Velletra.RtcCommon
 				return;
 			}
 
+			void StartQueued()
+			{
+				if (queuedOutChangeReq != null)
+				{
+					ExecOutputChange(queuedOutChangeReq);
+					queuedOutChangeReq = null;
+				}
+			}
+
 			RtcOutputChangeRequest request = new RtcOutputChangeRequest(outputSink, (RtcOutputSink ris) =>
 			{
 				execingOutputChange = false;
 				success(ris);
-				if (queuedOutChangeReq != null)
-				{
-					ExecOutputChange(queuedOutChangeReq);
-					queuedOutChangeReq = null;
-				}
+				StartQueued();
 			}, (String err) =>
 			{
 				execingOutputChange = false; failure(err);
-				if (queuedOutChangeReq != null)
-				{
-					ExecOutputChange(queuedOutChangeReq);
-					queuedOutChangeReq = null;
-				}
+				StartQueued();
 			});
 
 			if (!execingOutputChange)
@@ -721,10 +723,8 @@ namespace Velletra.RtcCommon
 				return;
 			}
 			
-			RtcVideoChangeRequest request = new RtcVideoChangeRequest(inputSource, (RtcInputSource ris) =>
+			void StartQueued()
 			{
-				execingVideoChange = false;
-				success(ris);
 				if (queuedVideoChangeRequest != null)
 				{
 					// The queue is cleared before executing, unlike the audio paths, so the new
@@ -733,15 +733,17 @@ namespace Velletra.RtcCommon
 					queuedVideoChangeRequest = null;
 					ExecVideoChange(r);
 				}
+			}
+
+			RtcVideoChangeRequest request = new RtcVideoChangeRequest(inputSource, (RtcInputSource ris) =>
+			{
+				execingVideoChange = false;
+				success(ris);
+				StartQueued();
 			},(String err) => 
 			{
 				execingVideoChange = false; failure(err);
-				if (queuedVideoChangeRequest != null)
-				{
-					var r = queuedVideoChangeRequest;
-					queuedVideoChangeRequest = null;
-					ExecVideoChange(r);
-				}
+				StartQueued();
 			});
 
 			if (!execingVideoChange)
